@@ -61,8 +61,8 @@ namespace windows_webview
         public string TmpFolder { get; set; }
         public string RootFolder { get; set; }
         public string AppFolder { get; set; } = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
-        private string AesIV { get { return "YOUR_AES_IV_BASE64"; } }
-        private string AesKey { get { return "YOUR_AES_KEY_BASE64"; } }
+        private string AesIV { get { return "QUVTX0lWX1BMQUNFSE9MRA=="; } }
+        private string AesKey { get { return "QUVTX0tFWV9QTEFDRUhPTERFUl8zMl9CWVRFU19MTkc="; } }
         public int MaxImageSize { get { return 300; } }
 
         // Util
