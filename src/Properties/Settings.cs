@@ -1,4 +1,6 @@
+using System;
 using System.Configuration;
+using System.Linq;
 
 namespace windows_webview.Properties
 {
@@ -35,11 +37,15 @@ namespace windows_webview.Properties
                 {
                     AddProperty(propertyName, typeof(string));
                 }
-                return base[propertyName];
+                var value = base[propertyName];
+                // 追加したキーの空の値（Mono は値の無いキーも空で書き出す）は、書き込まれていない値
+                return value is string text && text.Length == 0 && Properties[propertyName].DefaultValue == null ? null : value;
             }
             set
             {
-                if (Properties[propertyName] == null)
+                // 未宣言のキー（または型の違う値）は値の型で追加する
+                var property = Properties[propertyName];
+                if (property == null || (value != null && !property.PropertyType.IsInstanceOfType(value)))
                 {
                     AddProperty(propertyName, value?.GetType() ?? typeof(string));
                 }
@@ -47,13 +53,49 @@ namespace windows_webview.Properties
             }
         }
 
-        private void AddProperty(string name, System.Type type)
+        /// <summary>
+        /// 全ての値を既定値に戻す（ページが追加したキーは空の値）
+        /// </summary>
+        public new void Reset()
+        {
+            foreach (SettingsPropertyValue value in PropertyValues)
+            {
+                value.PropertyValue = new SettingsPropertyValue(value.Property).PropertyValue ?? "";
+            }
+        }
+
+        public override void Save()
+        {
+            foreach (SettingsPropertyValue value in PropertyValues)
+            {
+                // 既定値のままの値も値として書く（Mono は既定値を空で書き出すため）
+                if (value.UsingDefaultValue) value.PropertyValue = value.PropertyValue;
+            }
+            base.Save();
+        }
+
+        protected override void OnSettingsLoaded(object sender, SettingsLoadedEventArgs e)
+        {
+            // 保存ファイルにだけあるキー（前回ページが書いたもの）も文字列として読み込む
+            foreach (var name in PropertyValues.Cast<SettingsPropertyValue>().Select(v => v.Name).Where(n => Properties[n] == null).ToList())
+            {
+                AddProperty(name, typeof(string));
+            }
+            base.OnSettingsLoaded(sender, e);
+        }
+
+        private void AddProperty(string name, Type type)
         {
             var attributes = new SettingsAttributeDictionary();
             attributes.Add(typeof(UserScopedSettingAttribute), new UserScopedSettingAttribute());
-            var property = new SettingsProperty(name, type, Providers["LocalFileSettingsProvider"], false, null,
+            var property = new SettingsProperty(name, type, Properties["json"].Provider, false, null,
                 SettingsSerializeAs.String, attributes, false, false);
+            Properties.Remove(name);
             Properties.Add(property);
+            // 保存済みの値をこの型で読み直す
+            var loaded = property.Provider.GetPropertyValues(Context, new SettingsPropertyCollection { property })[name];
+            PropertyValues.Remove(name);
+            PropertyValues.Add(loaded);
         }
     }
 }

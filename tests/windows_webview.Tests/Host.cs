@@ -106,3 +106,70 @@ namespace windows_webview.Tests
     {
     }
 }
+
+namespace windows_webview.Tests
+{
+    /// <summary>
+    /// A small HTTP server on loopback for the download and fetch jobs: path -> (content type, bytes),
+    /// each answer after the given delay.
+    /// </summary>
+    public sealed class Loopback : IDisposable
+    {
+        private readonly System.Net.HttpListener _listener = new System.Net.HttpListener();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, Tuple<string, byte[], int>> _files =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, Tuple<string, byte[], int>>();
+
+        public Loopback()
+        {
+            BaseUrl = "http://127.0.0.1:" + FreePort();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Start();
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    System.Net.HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); } catch (Exception) { return; }
+                    var _ = System.Threading.Tasks.Task.Run(() => Answer(context));
+                }
+            });
+        }
+
+        public string BaseUrl { get; }
+
+        public string Serve(string path, string contentType, byte[] body, int delayMs = 0)
+        {
+            _files[path] = Tuple.Create(contentType, body, delayMs);
+            return BaseUrl + path;
+        }
+
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private void Answer(System.Net.HttpListenerContext context)
+        {
+            if (!_files.TryGetValue(context.Request.Url.AbsolutePath, out var file))
+            {
+                context.Response.StatusCode = 404;
+                context.Response.Close();
+                return;
+            }
+            Thread.Sleep(file.Item3);
+            context.Response.ContentType = file.Item1;
+            context.Response.ContentLength64 = file.Item2.Length;
+            context.Response.OutputStream.Write(file.Item2, 0, file.Item2.Length);
+            context.Response.Close();
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+    }
+}
