@@ -13,7 +13,7 @@ namespace windows_webview {
         private const int HEIGHT_FACEDETECT = 240;
         private const int LOOP_INTERVAL_MS = 200; // 1秒に5回
 
-        private static readonly string CascadePath = Path.Combine(Application.StartupPath, "haarcascade_frontalface_default.xml");
+        private static readonly string CascadePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "haarcascade_frontalface_default.xml");
 
         // (callback, json) をページのコールバックへ渡す
         private readonly Action<string, string> _notify;

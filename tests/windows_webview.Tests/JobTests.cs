@@ -16,7 +16,7 @@ namespace windows_webview.Tests
 {
     /// <summary>One short test a job (shared/jobs.md), called as page script would call window.sticktv.</summary>
     [Collection("host")]
-    public class JobTests
+    public partial class JobTests
     {
         private readonly Host _host;
 
