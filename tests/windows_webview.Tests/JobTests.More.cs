@@ -38,7 +38,7 @@ namespace windows_webview.Tests
         [Fact]
         public void J14_sub_frame_video_plays_ends_with_replay_overlay_and_replays()
         {
-            string video = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "short.mp4");
+            string video = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "short.ogv");
             var panel = _host.Ui(() => _host.Form.WebView.Parent);
             try
             {
