@@ -86,9 +86,10 @@ namespace windows_webview
 
             if (seconds > 0)
             {
-                // The timed stop calls StopScan on whatever watcher is current when the delay
-                // ends. If a new scan has started since, that new scan is the one that stops.
-                Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ => StopScan());
+                // The timed stop stops only the watcher it was set for. If a new scan has started
+                // since, that new scan keeps running.
+                var watcher = _watcher;
+                Task.Delay(TimeSpan.FromSeconds(seconds)).ContinueWith(_ => { if (_watcher == watcher) StopScan(); });
             }
         }
 
@@ -306,6 +307,8 @@ namespace windows_webview
                 // Detect remote button event on the rising edge of the event flag
                 if (deviceType == "RemoteButton")
                 {
+                    // The state is set before the event check, so the event carries this frame's state.
+                    existing.State = state;
                     if (isEvent)
                     {
                         // The event is reported only on a rising edge, when there was no flag
@@ -329,10 +332,10 @@ namespace windows_webview
                         _lastEventFlags[address] = false;
                         WriteDebugLog($"[EventReset] addr={address} eventFlag cleared");
                     }
-                    existing.State = state;
                 }
-                else if (deviceType == "PlugMini")
+                else if (deviceType == "PlugMini" || existing.DeviceType == "PlugMini")
                 {
+                    // A frame without service data or name keeps the type known from earlier frames.
                     // Detect Plug Mini state change as event trigger
                     if (!string.IsNullOrEmpty(state) && !string.IsNullOrEmpty(existing.State) && state != existing.State)
                     {

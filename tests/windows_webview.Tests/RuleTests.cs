@@ -189,6 +189,11 @@ namespace windows_webview.Tests
             Assert.True((bool)plug["Overload"]);
             Assert.Equal(1, Count("\"State\":\"off\""));
 
+            // PlugMini と分かった機器は、メーカーデータだけのフレームでも状態の変化を知らせる
+            Ble.Advertise(0xE1, "", Ble.Maker(0, 0, 0, 0, 0, 0, 0x07, 0x80, 0, 0xC4, 0x00, 0x64));
+            Ble.Advertise(0xE1, "", Ble.Maker(0, 0, 0, 0, 0, 0, 0x08, 0x00, 0, 0xC4, 0x00, 0x64));
+            Assert.Equal(2, Count("\"State\":\"off\""));
+
             // 他の長さは読まない
             Ble.Advertise(0xE2, "", Ble.Service(0x67, 0, 0), Ble.Maker(0, 0, 0x80));
             Assert.Null((double?)Device(0xE2)["PowerW"]);
@@ -201,10 +206,23 @@ namespace windows_webview.Tests
             Ble.Advertise(0xF1, "", Ble.Service(0x62, 0x11, 0x50));
             Assert.Equal(1, Count("\"Event\":true"));
             Ble.Advertise(0xF1, "", Ble.Service(0x62, 0x01, 0x50));
-            Ble.Advertise(0xF1, "", Ble.Service(0x62, 0x11, 0x50));
+            Ble.Advertise(0xF1, "", Ble.Service(0x62, 0x51, 0x50));
             Assert.Equal(2, Count("\"Event\":true"));
+            // イベントはそれを起こしたフレームの状態を持つ
+            Assert.Equal(1, Count("\"State\":\"on\""));
+            Assert.Equal(1, Count("\"State\":\"off\""));
             // 最初のフレームで押下と判定し、続くフレームはクールダウン中
             Assert.Equal(1, Count("remoteButtonPressed"));
+        }
+
+        [Fact]
+        public void A_timed_scan_stops_only_its_own_watcher()
+        {
+            _controller.StartScan(1);
+            _controller.StartScan(0);
+            System.Threading.Thread.Sleep(1500);
+            Ble.Advertise(0xF3, "WoHand");
+            Assert.NotNull(_controller.GetDeviceInfo(Ble.Address(0xF3)));
         }
 
         [Fact]
