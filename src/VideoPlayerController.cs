@@ -399,6 +399,10 @@ namespace windows_webview
         }
         private void DisposeOverlayForm()
         {
+            // The visibility and ended flags go back to their initial values whenever the player
+            // closes, even when no overlay window was made.
+            _currentVideoVisibility = true;
+            _currentVideoEnded = false;
             if (_overlayForm == null) return;
             try
             {
@@ -407,10 +411,6 @@ namespace windows_webview
             }
             catch { }
             
-            // The visibility and ended flags go back to their initial values together with the
-            // overlay window.
-            _currentVideoVisibility = true;
-            _currentVideoEnded = false;
             try { _overlayForm.Close(); _overlayForm.Dispose(); } catch { }
             _overlayForm = null;
         }
@@ -485,8 +485,8 @@ namespace windows_webview
         {
             _currentVideoVisibility = visible;
 
-            // Both replay overlays are hidden whenever visibility changes, even if the video had
-            // ended.
+            // Both replay overlays are hidden whenever visibility changes. Showing a video that
+            // has ended, even while hidden, shows its replay overlay again.
             if (_loadingOverlay != null) { _loadingOverlay.Visible = false; }
             ShowOverlayWindow(false);
             if (_playerView == null) return;
@@ -495,12 +495,13 @@ namespace windows_webview
             if (!visible)
             {
                 _playerView.Visible = false;
-                _mediaPlayer?.Pause();
+                _mediaPlayer?.SetPause(true);
             }
             else
             {
                 _playerView.Visible = true;
                 _playerView.BringToFront();
+                if (_currentVideoEnded) { if (_enableOverlayWindow) ShowOverlayWindow(true); else ShowOverlay(true); }
             }
         }
 

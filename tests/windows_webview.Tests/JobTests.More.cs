@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Speech.Synthesis;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using LibVLCSharp.Shared;
 using LibVLCSharp.WinForms;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
@@ -25,7 +26,8 @@ namespace windows_webview.Tests
             Assert.True(Host.WaitFor(() => _host.Ui(() => (sub = _host.Form.WebView.Controls.OfType<WebView2>().FirstOrDefault())?.CoreWebView2?.Source.EndsWith("/sub.html") == true)));
             Assert.StartsWith("file://", sub.CoreWebView2.Source);
             Assert.IsType<JsObject>(sub.CoreWebView2.HostObjects["sticktv"]);
-            Assert.Equal(new System.Drawing.Rectangle(10, 20, 200, 100), _host.Ui(() => sub.Bounds));
+            // Mono の X11 は作りたての子ウィンドウの大きさを一時 1x1 と報告することがある
+            Assert.True(Host.WaitFor(() => _host.Ui(() => sub.Bounds) == new System.Drawing.Rectangle(10, 20, 200, 100)));
 
             _host.Page(js => js.evalSubwindow("subCall()"));
             Assert.True(Host.WaitFor(() => sub.CoreWebView2.ExecutedScripts.Contains("subCall()")));
@@ -42,6 +44,8 @@ namespace windows_webview.Tests
             var panel = _host.Ui(() => _host.Form.WebView.Parent);
             try
             {
+                // 動画の無いときに隠しても、次の動画の終わりにオーバーレイが出る
+                _host.Page(js => js.setSubFrameVideoVisibility(false));
                 _host.Page(js => js.openSubFrameVideo(0, 0, 320, 240, 1, video));
                 var view = _host.Ui(() => panel.Controls.OfType<NoFocusVideoView>().Single());
                 Assert.Equal(3, _host.Ui(() => panel.Controls.OfType<Button>().Count()));
@@ -57,6 +61,23 @@ namespace windows_webview.Tests
 
                 _host.Page(js => js.setSubFrameVideoVisibility(false));
                 Assert.False(_host.Ui(() => view.Visible));
+
+                // 2 回隠しても一時停止のまま
+                _host.Page(js => js.setSubFrameVideo(video));
+                Assert.True(Host.WaitFor(() => view.MediaPlayer.IsPlaying));
+                _host.Page(js => js.setSubFrameVideoVisibility(false));
+                Assert.True(Host.WaitFor(() => view.MediaPlayer.State == VLCState.Paused));
+                _host.Page(js => js.setSubFrameVideoVisibility(false));
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(VLCState.Paused, view.MediaPlayer.State);
+
+                // 隠れている間に終わった動画は、表示するとオーバーレイを出す
+                _host.Page(js => js.setSubFrameVideo(video));
+                Assert.True(Host.WaitFor(() => view.MediaPlayer.State == VLCState.Ended, 20000));
+                System.Threading.Thread.Sleep(300);
+                Assert.False(_host.Ui(() => overlay.Visible));
+                _host.Page(js => js.setSubFrameVideoVisibility(true));
+                Assert.True(_host.Ui(() => overlay.Visible));
             }
             finally
             {
