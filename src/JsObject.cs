@@ -404,13 +404,14 @@ namespace windows_webview
                 log("execPackage() cancel");
                 return -1;
             }
+            int intRet = 0;
             try {
                 Process.Start(uri);
             } catch (Exception e) {
                 Console.WriteLine(e.ToString());
+                intRet = -1;
             }
 
-            int intRet = 0;
             log("execPackage():ret=" + intRet);
             return intRet;
         }
@@ -486,14 +487,14 @@ namespace windows_webview
                 _downloading.Add(tmpPath);
                 try
                 {
-                    //指定されたファイルがあったら消して書き込む
                     path = path.Replace('/', '\\');
                     Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-                    System.IO.File.Delete(path);
                     //フォルダがなかった場合は作る
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(tmpPath));
                     System.IO.File.Delete(tmpPath);
                     client.DownloadFile(url, tmpPath);
+                    //ダウンロードできたら、指定されたファイルがあれば消して置き換える
+                    System.IO.File.Delete(path);
                     System.IO.File.Move(tmpPath, path);
                     rt = true;
                 }
@@ -1568,7 +1569,9 @@ namespace windows_webview
         }
         private bool CheckDomain()
         {
-            var baseUrl = _host.GetUrl();
+            // このブリッジを持つ WebView2 のページで判定する（サブウィンドウはメインの URL ではなく自分の URL）。
+            // まだページを開いていない間（生成時など）はホストのページで判定する
+            var baseUrl = _webview2?.Source?.AbsoluteUri ?? _host.GetUrl();
             if (string.IsNullOrWhiteSpace(baseUrl))
             {
                 return false;
@@ -1581,9 +1584,9 @@ namespace windows_webview
             var host = uri.Host;
             var scheme = uri.Scheme;
 
-            // 固定ドメイン（HTTPS/HTTP のどちらでも）
-            if (host == "meltara.jp") return true;
-            if (host == "www.meltara.jp") return true;
+            // 固定ドメイン（HTTPS のみ）
+            if (scheme == Uri.UriSchemeHttps && host == "meltara.jp") return true;
+            if (scheme == Uri.UriSchemeHttps && host == "www.meltara.jp") return true;
 
             // デモ版: 未登録ドメインへのパススルー
             if (DemoLicenseManager.IsAllowedDomain(host, scheme))
@@ -1734,6 +1737,7 @@ namespace windows_webview
 
         private async Task InitializeAsync(int x, int y, int w, int h, float scale, string url)
         {
+            CloseWebview2(true); // 開いたままのサブウィンドウは閉じてから作り直す
             _subWebview2 = new WebView2();
 
             CoreWebView2EnvironmentOptions options = new CoreWebView2EnvironmentOptions(

@@ -349,8 +349,9 @@ namespace windows_webview
                         existing.State = state;
                     }
                 }
-                else
+                else if (!string.IsNullOrEmpty(state))
                 {
+                    // A frame that carries no state keeps the last one.
                     existing.State = state;
                 }
             }

@@ -327,7 +327,7 @@ namespace windows_webview
 
         public System.Drawing.Bitmap SvgToBitmap(String svgFilePath, int width, int height)
         {
-            SKSvg svg = new SKSvg();
+            using SKSvg svg = new SKSvg();
             using (var svgstream = System.IO.File.OpenRead(svgFilePath))
             {
                 svg.Load(svgstream);
@@ -348,11 +348,11 @@ namespace windows_webview
                 }
 
                 // 一旦ビットマップからメモリストリームに変換し、ビットマップに変換することでフォント問題が解決
+                // GDI+ はビットマップの寿命の間ストリームを使うので、ストリームは閉じない
                 using (var image = SKImage.FromBitmap(bitmap))
                 using (var resultData = image.Encode(SKEncodedImageFormat.Png, 100))
-                using (var resultStream = new System.IO.MemoryStream(resultData.ToArray()))
                 {
-                    return new System.Drawing.Bitmap(resultStream);
+                    return new System.Drawing.Bitmap(new System.IO.MemoryStream(resultData.ToArray()));
                 }
             }
         }

@@ -320,6 +320,7 @@ namespace windows_webview
                 try
                 {
                     _container?.Controls.Remove(control);
+                    control.Image?.Dispose(); // Image.FromFile の画像はボタンと一緒には解放されない
                     control.Dispose();
                 }
                 catch { }
@@ -351,10 +352,11 @@ namespace windows_webview
             ShowOverlayWindow(false);
 
             var media = CreateMedia(_libVlc, url);
-            // The previous Media is disposed before the new one is assigned. The first call has
-            // none, hence the null check.
+            // The getter returns a new reference to the current Media, which is released here. The
+            // first call has none, hence the null check.
             _mediaPlayer.Media?.Dispose(); // 直前のメディア参照を解放
             _mediaPlayer.Media = media;
+            media.Dispose(); // プレイヤーは自分の参照を持つので、作った参照は解放する
 
             var played = _mediaPlayer.Play();
             Debug.WriteLine($"Play() returned: {played}");
@@ -453,13 +455,15 @@ namespace windows_webview
         /// </summary>
         private void DisposeMediaPlayerAsync(MediaPlayer mp, LibVLC vlc)
         {
+            // ハンドラの解除は呼び出し元の UI スレッドで済ませる（すぐ次に開いたプレイヤーのハンドラに触れない）
+            if (mp != null) { try { UnhookPlayerEvents(mp); } catch { } }
+            if (vlc != null) { try { vlc.Log -= _vlcLogHandler; _vlcLogHandler = null; } catch { } }
             System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {
                     if (mp != null)
                     {
-                        try { UnhookPlayerEvents(mp); } catch { }
                         try { mp.Stop(); } catch { }
                         try { mp.Media?.Dispose(); } catch { }
                         try { mp.Dispose(); } catch { }
@@ -467,7 +471,6 @@ namespace windows_webview
 
                     if (vlc != null)
                     {
-                        try { vlc.Log -= _vlcLogHandler; _vlcLogHandler = null; } catch { }
                         try { vlc.Dispose(); } catch { }
                     }
                 }

@@ -176,6 +176,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public double ZoomFactor { get; set; } = 1.0;
 
+        /// <summary>the top-level page's address; null until a page has been opened</summary>
+        public Uri Source => CoreWebView2 != null && CoreWebView2.History.Count > 0
+            && Uri.TryCreate(CoreWebView2.Source, UriKind.Absolute, out var uri) ? uri : null;
+
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2();

@@ -31,6 +31,12 @@ namespace windows_webview.Tests
 
             _host.Page(js => js.evalSubwindow("subCall()"));
             Assert.True(Host.WaitFor(() => sub.CoreWebView2.ExecutedScripts.Contains("subCall()")));
+            // サブウィンドウのブリッジは、メインではなくサブウィンドウ自身のページで判定する
+            var subSticktv = (JsObject)sub.CoreWebView2.HostObjects["sticktv"];
+            Assert.Equal("0.9.3,---", _host.Ui(() => subSticktv.getAppVersion()));
+            _host.Ui(() => sub.CoreWebView2.Navigate("https://outside.example/"));
+            Assert.Null(_host.Ui(() => subSticktv.getAppVersion()));
+            Assert.Equal("0.9.3,---", _host.Page(js => js.getAppVersion()));
             _host.Page(js => js.setSubFrameWindowVisibility(false));
             Assert.True(Host.WaitFor(() => !_host.Ui(() => sub.Visible)));
             _host.Page(js => js.closeSubFrameWindow());

@@ -158,7 +158,9 @@ namespace windows_webview.Tests
                 Assert.False(_host.Page(js => js.downloadPath(Path.Combine(dir, "b", "two.txt"), url)));
                 Assert.True(running.Result);
                 Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "a", "two.txt")));
-                Assert.False(_host.Page(js => js.downloadPath(Path.Combine(dir, "c.txt"), server.BaseUrl + "/missing")));
+                // 失敗したダウンロードは、置き換えるはずのファイルを残す
+                Assert.False(_host.Page(js => js.downloadPath(dest, server.BaseUrl + "/missing")));
+                Assert.Equal("first", File.ReadAllText(dest));
             }
         }
 

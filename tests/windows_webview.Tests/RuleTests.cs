@@ -55,7 +55,7 @@ namespace windows_webview.Tests
                     _host.Navigate(page);
                     Assert.Equal("0.9.3,---", _host.Page(js => js.getAppVersion()));
                 }
-                foreach (var page in new[] { "about:blank", "not a url", "https://meltara.jp.evil.example/" })
+                foreach (var page in new[] { "about:blank", "not a url", "https://meltara.jp.evil.example/", "http://meltara.jp/x" })
                 {
                     _host.Navigate(page);
                     Assert.Null(_host.Page(js => js.getAppVersion()));
@@ -158,10 +158,12 @@ namespace windows_webview.Tests
             Assert.Equal("PlugMini", (string)Device(0xD5)["DeviceType"]);
             Ble.Advertise(0xD6, "Remote", Ble.Service(0x01));
             Assert.Equal("RemoteButton", (string)Device(0xD6)["DeviceType"]);
-            // サービスデータの無いフレームは種別を変えない
+            // サービスデータの無いフレームは種別も状態も変えない
             Ble.Advertise(0xD4, "WoHand");
             Assert.Equal("SwitchBot_0x48", (string)Device(0xD4)["DeviceType"]);
             Assert.Equal("WoHand", (string)Device(0xD4)["Name"]);
+            Ble.Advertise(0xD1, "");
+            Assert.Equal("off", (string)Device(0xD1)["State"]);
         }
 
         [Fact]
