@@ -521,10 +521,9 @@ namespace windows_webview
                 return;
             }
             var rt = Convert.ToString(value);
-            if (value is bool tmp)
+            if (value is bool boolValue)
             {   // bool型だったら
-                var tmp2 = tmp;
-                rt = tmp2 ? "true" : "false";
+                rt = boolValue ? "true" : "false";
             }
             else if (!(value is string) && !(value is int))
             {   // bool型でなくてstringでなくてintで無い？
@@ -800,13 +799,13 @@ namespace windows_webview
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
 
-                byte[] encrypted = Encoding.Unicode.GetBytes(text);
+                byte[] plain = Encoding.Unicode.GetBytes(text);
 
                 // 暗号化
                 using (ICryptoTransform encryptor = aes.CreateEncryptor())
                 {
-                    byte[] dec = encryptor.TransformFinalBlock(encrypted, 0, encrypted.Length);
-                    ret = Convert.ToBase64String(dec);
+                    byte[] encrypted = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+                    ret = Convert.ToBase64String(encrypted);
 
                 }
             }
@@ -836,13 +835,13 @@ namespace windows_webview
                 aes.Padding = PaddingMode.PKCS7;
 
 
-                byte[] decrypted = Convert.FromBase64String(text);
+                byte[] encrypted = Convert.FromBase64String(text);
 
                 // 複号化
-                using (ICryptoTransform encryptor = aes.CreateDecryptor())
+                using (ICryptoTransform decryptor = aes.CreateDecryptor())
                 {
-                    byte[] dec = encryptor.TransformFinalBlock(decrypted, 0, decrypted.Length);
-                    ret = Encoding.Unicode.GetString(dec);
+                    byte[] decrypted = decryptor.TransformFinalBlock(encrypted, 0, encrypted.Length);
+                    ret = Encoding.Unicode.GetString(decrypted);
                 }
             }
             return ret;
@@ -1031,12 +1030,11 @@ namespace windows_webview
                 log("getUrlBase64() cancel");
                 return null;
             }
-            var uri = url; // Address of the file you want to download from the internet. 
             string strret = "";
 
             try
             {
-                WebRequest req = WebRequest.Create(uri);
+                WebRequest req = WebRequest.Create(url);
                 using (WebResponse res = req.GetResponse())
                 using (Stream st = res.GetResponseStream())
                 using (var ms = new System.IO.MemoryStream())
@@ -1414,25 +1412,25 @@ namespace windows_webview
         /// <returns></returns>
         private bool IsNew(string current, string target)
         {
-            string[] currentTmp = current.Split('.');
-            string[] targetTmp = target.Split('.');
-            int len = Math.Min(currentTmp.Length, targetTmp.Length);
+            string[] currentParts = current.Split('.');
+            string[] targetParts = target.Split('.');
+            int len = Math.Min(currentParts.Length, targetParts.Length);
             for (int i = 0; i < len; i++)
             {
-                if (!int.TryParse(currentTmp[i], out int currentTmp2) || !int.TryParse(targetTmp[i], out int targetTmp2))
+                if (!int.TryParse(currentParts[i], out int currentNumber) || !int.TryParse(targetParts[i], out int targetNumber))
                 {
                     return false;
                 }
-                if (currentTmp2 < targetTmp2)
+                if (currentNumber < targetNumber)
                 {
                     return true;
                 }
-                if (currentTmp2 > targetTmp2)
+                if (currentNumber > targetNumber)
                 {
                     return false;
                 }
             }
-            if (currentTmp.Length < targetTmp.Length)
+            if (currentParts.Length < targetParts.Length)
             {
                 return true;
             }
@@ -1976,7 +1974,7 @@ namespace windows_webview
             {
                 return;
             }
-            string result = await _subWebview2.ExecuteScriptAsync(exp);
+            await _subWebview2.ExecuteScriptAsync(exp);
         }
 
         //タスクバー表示
@@ -2433,13 +2431,13 @@ namespace windows_webview
                 log("setKeyboardLayout() cancel");
                 return;
             }
-            var lkid = _host.CultureToKlid(locale);
-            if (lkid == null)
+            var klid = _host.CultureToKlid(locale);
+            if (klid == null)
             {
-                lkid = "00000409";
+                klid = "00000409";
             }
-            lkid = "0000" + lkid.Substring(4, 4);
-            _host.SetKeyboardLayout(lkid);
+            klid = "0000" + klid.Substring(4, 4);
+            _host.SetKeyboardLayout(klid);
             log("setKeyboardLayout():end");
         }
 
