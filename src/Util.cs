@@ -59,11 +59,11 @@ namespace windows_webview
                     RemoveLogs(this.LogDirectoryName, -(30 - 9));
                     String outputFile = String.Format("log_{0:yyyyMMdd}.dat", now);
                     string plainText = this.GetMacAddress() + "-->" + strDateTime + " " + message;
-                    String searchText = Encrypt(plainText, AesKey);
+                    String encryptedText = Encrypt(plainText, AesKey);
                     Encoding enc = Encoding.GetEncoding("UTF-8");
                     using (StreamWriter outputStream = new StreamWriter(Path.Combine(this.LogDirectoryName, outputFile), true, enc))
                     {
-                        outputStream.WriteLine(searchText);
+                        outputStream.WriteLine(encryptedText);
                     }
                 }
 
@@ -104,17 +104,17 @@ namespace windows_webview
 
         public string Encrypt(string text, string key)
         {
-            using (var encryptor = new AesCryptoServiceProvider())
+            using (var aes = new AesCryptoServiceProvider())
             {
-                encryptor.BlockSize = 128;
-                encryptor.KeySize = 128;
-                encryptor.IV = Encoding.UTF8.GetBytes(AesIV);
-                encryptor.Key = Encoding.UTF8.GetBytes(String.IsNullOrEmpty(key)?AesKey:key);
-                encryptor.Mode = CipherMode.CBC;
-                encryptor.Padding = PaddingMode.PKCS7;
+                aes.BlockSize = 128;
+                aes.KeySize = 128;
+                aes.IV = Encoding.UTF8.GetBytes(AesIV);
+                aes.Key = Encoding.UTF8.GetBytes(String.IsNullOrEmpty(key)?AesKey:key);
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
 
                 var buffer = Encoding.Unicode.GetBytes(text);
-                using (ICryptoTransform encryptTransform = encryptor.CreateEncryptor())
+                using (ICryptoTransform encryptTransform = aes.CreateEncryptor())
                 {
                     var encrypted = encryptTransform.TransformFinalBlock(buffer, 0, buffer.Length);
                     return Convert.ToBase64String(encrypted);
@@ -124,20 +124,20 @@ namespace windows_webview
 
         public string Decrypt(string text, string key)
         {
-            using (var encryptor = new AesCryptoServiceProvider())
+            using (var aes = new AesCryptoServiceProvider())
             {
-                encryptor.BlockSize = 128;
-                encryptor.KeySize = 128;
-                encryptor.IV = Encoding.UTF8.GetBytes(AesIV);
-                encryptor.Key = Encoding.UTF8.GetBytes(String.IsNullOrEmpty(key) ? AesKey : key);
-                encryptor.Mode = CipherMode.CBC;
-                encryptor.Padding = PaddingMode.PKCS7;
+                aes.BlockSize = 128;
+                aes.KeySize = 128;
+                aes.IV = Encoding.UTF8.GetBytes(AesIV);
+                aes.Key = Encoding.UTF8.GetBytes(String.IsNullOrEmpty(key) ? AesKey : key);
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
 
 
                 var buffer = Convert.FromBase64String(text);
-                using (ICryptoTransform encryptTransform = encryptor.CreateDecryptor())
+                using (ICryptoTransform decryptTransform = aes.CreateDecryptor())
                 {
-                    var decrypted = encryptTransform.TransformFinalBlock(buffer, 0, buffer.Length);
+                    var decrypted = decryptTransform.TransformFinalBlock(buffer, 0, buffer.Length);
                     return Encoding.Unicode.GetString(decrypted);
                 }
             }
@@ -146,9 +146,9 @@ namespace windows_webview
         public string DecryptSub(AesCryptoServiceProvider aes, string text)
         {
             var buffer = Convert.FromBase64String(text);
-            using (ICryptoTransform encryptTransform = aes.CreateDecryptor())
+            using (ICryptoTransform decryptTransform = aes.CreateDecryptor())
             {
-                var decrypted = encryptTransform.TransformFinalBlock(buffer, 0, buffer.Length);
+                var decrypted = decryptTransform.TransformFinalBlock(buffer, 0, buffer.Length);
                 return Encoding.Unicode.GetString(decrypted);
             }
         }
@@ -264,7 +264,7 @@ namespace windows_webview
             return html;
         }
 
-        public string HttpGet(string url, string postStr)
+        public string HttpPost(string url, string postStr)
         {
             Encoding enc = Encoding.GetEncoding("UTF-8");
             //POST送信する文字列を作る
@@ -390,8 +390,8 @@ namespace windows_webview
             string result = "UNKNOWN";
             try
             {
-                NetworkInterface[] sc = NetworkInterface.GetAllNetworkInterfaces();
-                foreach (var adapter in sc)
+                NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+                foreach (var adapter in interfaces)
                 {
                     if (adapter.NetworkInterfaceType == NetworkInterfaceType.Wireless80211)
                     {
@@ -400,7 +400,7 @@ namespace windows_webview
                         return result;
                     }
                 }
-                foreach (var adapter in sc)
+                foreach (var adapter in interfaces)
                 {
                     if (adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                     {
