@@ -148,12 +148,12 @@ namespace windows_webview
                         deviceType = "RemoteButton";
                         byte status = serviceData[1];
 
-                        var aGroups = new List<string>();
-                        if ((status & 0x01) != 0) aGroups.Add("A");
-                        if ((status & 0x02) != 0) aGroups.Add("B");
-                        if ((status & 0x04) != 0) aGroups.Add("C");
-                        if ((status & 0x08) != 0) aGroups.Add("D");
-                        group = string.Join(",", aGroups);
+                        var groups = new List<string>();
+                        if ((status & 0x01) != 0) groups.Add("A");
+                        if ((status & 0x02) != 0) groups.Add("B");
+                        if ((status & 0x04) != 0) groups.Add("C");
+                        if ((status & 0x08) != 0) groups.Add("D");
+                        group = string.Join(",", groups);
 
                         isEvent = (status & 0x10) != 0;
                         // The state is "off" when bit 6 is set, and "on" otherwise.
@@ -259,24 +259,24 @@ namespace windows_webview
                     // Parse Contact Sensor fields if applicable
                     if (serviceData.Length >= 3)
                     {
-                        byte fb = (byte)(serviceData[0] & 0x7F);
-                        if (fb == 0x64 && serviceData.Length >= 9)
+                        byte firstByte = (byte)(serviceData[0] & 0x7F);
+                        if (firstByte == 0x64 && serviceData.Length >= 9)
                         {
                             existing.MotionDetected = (serviceData[1] & 0x40) != 0;
                             // For these sensors, the full byte 2 replaces the masked battery
                             // value.
                             existing.Battery = serviceData[2];
-                            int cb = serviceData[3] & 0b00000110;
+                            int contactBits = serviceData[3] & 0b00000110;
                             existing.ContactState =
-                                cb == 0b000 ? "closed" :
-                                cb == 0b010 ? "open" :
-                                cb == 0b100 ? "timeout" :
+                                contactBits == 0b000 ? "closed" :
+                                contactBits == 0b010 ? "open" :
+                                contactBits == 0b100 ? "timeout" :
                                 "unknown";
                             existing.LightLevel = (serviceData[3] & 0x01) != 0;
                             existing.ButtonCount = serviceData[8] & 0x0F;
                         }
                         // Parse Motion Sensor fields if applicable
-                        else if (fb == 0x73 && serviceData.Length >= 9)
+                        else if (firstByte == 0x73 && serviceData.Length >= 9)
                         {
                             existing.MotionDetected = (serviceData[1] & 0x40) != 0;
                             existing.Battery = serviceData[2];
@@ -633,10 +633,7 @@ namespace windows_webview
                 NotifyRemoteButtonPressed(address, now);
                 if (RemoteButtonConnectResetEnabled)
                 {
-                    string addr = address;
-                    // The address is copied into a local before the background task starts, so the
-                    // task gets this frame's address.
-                    Task.Run(() => ConnectResetRemoteButtonAsync(addr));
+                    Task.Run(() => ConnectResetRemoteButtonAsync(address));
                 }
             }
         }
