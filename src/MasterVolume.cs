@@ -38,9 +38,7 @@ namespace windows_webview
                 Guid IID_IAudioEndpointVolume = typeof(IAudioEndpointVolume).GUID;
                 object o;
                 speakers.Activate(ref IID_IAudioEndpointVolume, 0, IntPtr.Zero, out o);
-                IAudioEndpointVolume aepv = (IAudioEndpointVolume)o;
-
-                return aepv;
+                return (IAudioEndpointVolume)o;
             }
             finally
             {

@@ -110,7 +110,7 @@ namespace windows_webview
         private void ShowOverlayWindow(bool show)
         {
             if (!_enableOverlayWindow) return;
-            if ((object)_playerView == null) return;
+            if (_playerView == null) return;
 
             if (show)
             {

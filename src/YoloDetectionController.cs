@@ -185,7 +185,7 @@ namespace windows_webview {
 
             // Rotation is about the image centre at the same size, so at 90 or 270 degrees a
             // 320x240 frame loses its corners.
-            var center = new Point2f((float)(img.Width / 2), (float)(img.Height / 2));
+            var center = new Point2f(img.Width / 2, img.Height / 2);
             using (Mat trans = Cv2.GetRotationMatrix2D(center, angle, 1.0)) {
                 Cv2.WarpAffine(img, img, trans, img.Size());
             }
