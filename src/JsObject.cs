@@ -1522,7 +1522,7 @@ namespace windows_webview
                 aes.Mode = CipherMode.CBC;
                 aes.Padding = PaddingMode.PKCS7;
                 Encoding enc = Encoding.GetEncoding("UTF-8");
-                using (var srtmp = new StreamWriter(pathLogFile, false, enc))// 上書き保存
+                using (var clearWriter = new StreamWriter(pathLogFile, false, enc))// 上書き保存
                 {
                 }
                 string[] files = Directory.GetFiles(pathLog, "*", SearchOption.AllDirectories);
@@ -1905,8 +1905,8 @@ namespace windows_webview
 			path = convAppPath(path);
 			if (Directory.Exists(path))
 			{
-				string[] tmpFiles = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
-				foreach (var file in tmpFiles) {
+				string[] filePaths = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
+				foreach (var file in filePaths) {
 					files += file.Replace(path + "\\", "") + "\n";
 				}
 			}
@@ -1932,8 +1932,8 @@ namespace windows_webview
 			{
 				// 末尾スラッシュを除去して相対パスを計算
 				path = path.TrimEnd('\\', '/');
-				string[] tmpFiles = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
-				foreach (var file in tmpFiles) {
+				string[] filePaths = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
+				foreach (var file in filePaths) {
 					string relative = file.Substring(path.Length).TrimStart('\\', '/').Replace('\\', '/');
 					files += relative + "\n";
 				}
